@@ -1,0 +1,9 @@
+namespace IconExtractor.Enums
+{
+    public enum IconType
+    {
+        EXE,
+        DLL,
+        ICON
+    }
+}
