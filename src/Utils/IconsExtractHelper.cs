@@ -22,8 +22,8 @@ namespace IconExtractor.Utils
         public Icon GetIconAtSize(string filePath, int index, int size)
         {
             IntPtr[] handles = new IntPtr[1];
-            uint count = PrivateExtractIcons(filePath, index, size, size, handles, new uint[1], 1, 0);
-            return count == 0 || count == uint.MaxValue ? null : ToIcon(handles[0]);
+            PrivateExtractIcons(filePath, index, size, size, handles, new uint[1], 1, 0);
+            return ToIcon(handles[0]);
         }
 
         public Icon GetLargeIcon(string filePath, int index)
