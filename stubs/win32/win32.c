@@ -71,13 +71,12 @@ static const uint8_t *resources(module *m, uint32_t *rva)
 
 /* The entry of a resource directory with that id, or its nth entry when id is negative; what it
  * points at is given as an offset from the start of the resource section, or -1. */
-static long entry(module *m, uint32_t dir, long id, long nth, uint32_t *count)
+static long entry(module *m, uint32_t dir, long id, long nth)
 {
     uint32_t root;
     const uint8_t *res = resources(m, &root);
     if (!res || dir > m->size - root - 16) return -1;
     uint32_t n = u16(res + dir + 12) + u16(res + dir + 14);
-    if (count) *count = n;
     for (uint32_t i = 0; i < n && dir + 24 + i * 8 <= m->size - root; i++) {
         const uint8_t *e = res + dir + 16 + i * 8;
         if (id < 0 ? (long)i == nth : !(u32(e) & 0x80000000u) && u32(e) == (uint32_t)id)
@@ -91,9 +90,9 @@ static const uint8_t *find(module *m, long type, long id, long nth)
 {
     uint32_t root;
     const uint8_t *res = resources(m, &root);
-    long names = res ? entry(m, 0, type, 0, NULL) : -1;
-    long langs = names < 0 ? -1 : entry(m, names, id, nth, NULL);
-    long data = langs < 0 ? -1 : entry(m, langs, -1, 0, NULL);
+    long names = res ? entry(m, 0, type, 0) : -1;
+    long langs = names < 0 ? -1 : entry(m, names, id, nth);
+    long data = langs < 0 ? -1 : entry(m, langs, -1, 0);
     if (data < 0 || data > m->size - root - 16) return NULL;
     const uint8_t *d = res + data;
     return u32(d) < m->size && u32(d + 4) <= m->size - u32(d) ? d : NULL;
@@ -192,16 +191,14 @@ static void *icon(module *m, const uint8_t *group, int size)
 static uint32_t extract(const char *path, int index, int size, void **first, int small, void **second, uint32_t n)
 {
     module *m = LoadLibraryEx(path, NULL, 0);
-    uint32_t count = 0, groups = 0;
+    const uint8_t *group;
+    uint32_t count = 0;
     if (!m) return 0;
-    long names = entry(m, 0, RT_GROUP_ICON, 0, NULL);
-    if (names >= 0) entry(m, names, -1, -1, &groups);
-    for (; index >= 0 && count < n && (uint32_t)index + count < groups; count++) {
-        const uint8_t *group = find(m, RT_GROUP_ICON, -1, index + count);
+    for (; index >= 0 && count < n && (group = find(m, RT_GROUP_ICON, -1, index + count)); count++) {
         if (first) first[count] = icon(m, group, size);
         if (second) second[count] = icon(m, group, small);
     }
-    if (index == -1 && !first && !second) count = groups;
+    while (index == -1 && !first && !second && find(m, RT_GROUP_ICON, -1, count)) count++;
     FreeLibrary(m);
     return count;
 }
