@@ -45,9 +45,8 @@ namespace IconExtractor.Utils
         }
 
         /// <summary>
-        /// The stream is disposed before the caller uses the image; GDI+ expects the stream of an
-        /// image from FromStream to stay open while the image lives, so pixel access may fail
-        /// later.
+        /// The stream is left open, as GDI+ reads it while the image lives; disposing the image is
+        /// enough.
         /// </summary>
         public Image Base64StringToImage(string base64String)
         {
@@ -58,10 +57,7 @@ namespace IconExtractor.Utils
             {
                 byte[] imageBytes = Convert.FromBase64String(base64String);
 
-                using (MemoryStream ms = new MemoryStream(imageBytes))
-                {
-                    return Image.FromStream(ms);
-                }
+                return Image.FromStream(new MemoryStream(imageBytes));
             }
             catch (Exception ex)
             {
