@@ -31,6 +31,14 @@ namespace IconExtractor.Utils
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr FindResource(IntPtr hModule, IntPtr lpName, IntPtr lpType);
 
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern IntPtr FindResource(IntPtr hModule, string lpName, IntPtr lpType);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern bool EnumResourceNames(IntPtr hModule, IntPtr lpszType, EnumResNameProc lpEnumFunc, IntPtr lParam);
+
+        public delegate bool EnumResNameProc(IntPtr hModule, IntPtr lpszType, IntPtr lpszName, IntPtr lParam);
+
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr LoadResource(IntPtr hModule, IntPtr hResInfo);
 
@@ -129,12 +137,18 @@ namespace IconExtractor.Utils
                 if (hModule == IntPtr.Zero)
                     return result;
 
-                // Find all icon groups
-                for (int i = 1; i <= 100; i++) // Try up to 100 icon groups
+                // Find all icon groups, named or numbered ("#id")
+                var groupNames = new List<string>();
+                EnumResourceNames(hModule, RT_GROUP_ICON, (module, type, name, param) =>
+                {
+                    groupNames.Add((name.ToInt64() >> 16) == 0 ? "#" + name.ToInt64() : Marshal.PtrToStringAuto(name));
+                    return true;
+                }, IntPtr.Zero);
+                foreach (string groupName in groupNames)
                 {
                     try
                     {
-                        IntPtr iconGroupResource = FindResource(hModule, new IntPtr(i), RT_GROUP_ICON);
+                        IntPtr iconGroupResource = FindResource(hModule, groupName, RT_GROUP_ICON);
                         if (iconGroupResource == IntPtr.Zero)
                             continue;
 

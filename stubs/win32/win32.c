@@ -8,6 +8,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 
 #define RT_ICON 3
 #define RT_GROUP_ICON 14
@@ -98,9 +99,55 @@ static const uint8_t *find(module *m, long type, long id, long nth)
     return u32(d) < m->size && u32(d + 4) <= m->size - u32(d) ? d : NULL;
 }
 
-const void *FindResource(module *m, intptr_t name, intptr_t type)
+/* The nth entry of the directory of a type, or NULL. */
+static const uint8_t *nth(module *m, long type, long n)
 {
-    return find(m, type, name, 0);
+    uint32_t root;
+    const uint8_t *res = resources(m, &root);
+    long names = res ? entry(m, 0, type, 0) : -1;
+    if (names < 0 || names > m->size - root - 16 || n >= u16(res + names + 12) + u16(res + names + 14)
+        || names + 24 + n * 8 > m->size - root) return NULL;
+    return res + names + 16 + n * 8;
+}
+
+/* The name of a named directory entry in UTF-8, or "". */
+static const char *text(module *m, const uint8_t *e, char *buf, size_t cap)
+{
+    uint32_t root, at = u32(e) & 0x7fffffffu, o = 0;
+    const uint8_t *res = resources(m, &root);
+    if ((u32(e) & 0x80000000u) && at <= m->size - root - 2 && 2 + 2 * u16(res + at) <= m->size - root - at)
+        for (uint32_t i = 0, c; i < u16(res + at) && o + 4 < cap; i++) {
+            c = u16(res + at + 2 + 2 * i);
+            if (c < 0x80) buf[o++] = c;
+            else if (c < 0x800) buf[o++] = 0xc0 | c >> 6, buf[o++] = 0x80 | (c & 0x3f);
+            else buf[o++] = 0xe0 | c >> 12, buf[o++] = 0x80 | (c >> 6 & 0x3f), buf[o++] = 0x80 | (c & 0x3f);
+        }
+    buf[o] = 0;
+    return buf;
+}
+
+/* name is a number, "#number", or a name matched without regard to case. */
+const void *FindResource(module *m, const char *name, intptr_t type)
+{
+    char buf[256];
+    const uint8_t *e;
+    if ((uintptr_t)name >> 16 == 0) return find(m, type, (intptr_t)name, 0);
+    if (name[0] == '#') return find(m, type, atol(name + 1), 0);
+    for (long i = 0; (e = nth(m, type, i)); i++)
+        if ((u32(e) & 0x80000000u) && !strcasecmp(text(m, e, buf, sizeof buf), name)) return find(m, type, -1, i);
+    return NULL;
+}
+
+/* Hands proc each name of a type: a number, or a name in UTF-8. */
+int EnumResourceNames(module *m, intptr_t type, int (*proc)(module *, intptr_t, const void *, intptr_t), intptr_t param)
+{
+    char buf[256];
+    const uint8_t *e;
+    long i = 0;
+    for (; (e = nth(m, type, i)); i++)
+        if (!proc(m, type, u32(e) & 0x80000000u ? (const void *)text(m, e, buf, sizeof buf) : (const void *)(intptr_t)u32(e), param))
+            break;
+    return i > 0;
 }
 
 const void *LoadResource(module *m, const uint8_t *info)

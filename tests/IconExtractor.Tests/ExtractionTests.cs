@@ -11,12 +11,12 @@ using Xunit;
 namespace IconExtractor.Tests
 {
     // app.ico holds a red 16, a green 32 and a blue 48 pixel image. This assembly carries them as
-    // its ApplicationIcon (group 32512); GroupIconFixture.dll carries them as group 1.
+    // its ApplicationIcon (group 32512); GroupIconFixture.dll carries them as the group APP.
     public class ExtractionTests
     {
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string Ico = Path.Combine(Dir, "app.ico");
-        private static readonly string Group1Pe = Path.Combine(Dir, "GroupIconFixture.dll");
+        private static readonly string GroupNamedPe = Path.Combine(Dir, "GroupIconFixture.dll");
         private static readonly string Group32512Pe = typeof(ExtractionTests).Assembly.Location;
 
         // "<width>x<height> <colour of the centre pixel>" of each icon.
@@ -53,15 +53,10 @@ namespace IconExtractor.Tests
         }
 
         [Fact]
-        public void EnhancedReadsEachImageOfALowGroupFromTheResources()
+        public void EnhancedReadsEachImageOfNamedAndHighGroupsFromTheResources()
         {
-            Assert.Equal(new[] { "48x48 red", "48x48 green", "48x48 blue" }, Extract(Group1Pe, IconType.DLL, 48));
-        }
-
-        [Fact]
-        public void EnhancedTakesTheLargeShellIconOfAHighGroup()
-        {
-            Assert.Equal(new[] { "48x48 green" }, Extract(Group32512Pe, IconType.DLL, 48));
+            Assert.Equal(new[] { "48x48 red", "48x48 green", "48x48 blue" }, Extract(GroupNamedPe, IconType.DLL, 48));
+            Assert.Equal(new[] { "48x48 red", "48x48 green", "48x48 blue" }, Extract(Group32512Pe, IconType.DLL, 48));
         }
 
         [Fact]
