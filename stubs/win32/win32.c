@@ -70,19 +70,24 @@ static const uint8_t *resources(module *m, uint32_t *rva)
     return *rva && *rva < m->size - 16 ? m->base + *rva : NULL;
 }
 
+/* The ith entry of a resource directory, or NULL. */
+static const uint8_t *at(module *m, uint32_t dir, long i)
+{
+    uint32_t root;
+    const uint8_t *res = resources(m, &root);
+    if (!res || dir > m->size - root - 16 || i >= u16(res + dir + 12) + u16(res + dir + 14)
+        || dir + 24 + i * 8 > m->size - root) return NULL;
+    return res + dir + 16 + i * 8;
+}
+
 /* The entry of a resource directory with that id, or its nth entry when id is negative; what it
  * points at is given as an offset from the start of the resource section, or -1. */
 static long entry(module *m, uint32_t dir, long id, long nth)
 {
-    uint32_t root;
-    const uint8_t *res = resources(m, &root);
-    if (!res || dir > m->size - root - 16) return -1;
-    uint32_t n = u16(res + dir + 12) + u16(res + dir + 14);
-    for (uint32_t i = 0; i < n && dir + 24 + i * 8 <= m->size - root; i++) {
-        const uint8_t *e = res + dir + 16 + i * 8;
-        if (id < 0 ? (long)i == nth : !(u32(e) & 0x80000000u) && u32(e) == (uint32_t)id)
+    const uint8_t *e;
+    for (long i = 0; (e = at(m, dir, i)); i++)
+        if (id < 0 ? i == nth : !(u32(e) & 0x80000000u) && u32(e) == (uint32_t)id)
             return u32(e + 4) & 0x7fffffffu;
-    }
     return -1;
 }
 
@@ -102,12 +107,8 @@ static const uint8_t *find(module *m, long type, long id, long nth)
 /* The nth entry of the directory of a type, or NULL. */
 static const uint8_t *nth(module *m, long type, long n)
 {
-    uint32_t root;
-    const uint8_t *res = resources(m, &root);
-    long names = res ? entry(m, 0, type, 0) : -1;
-    if (names < 0 || names > m->size - root - 16 || n >= u16(res + names + 12) + u16(res + names + 14)
-        || names + 24 + n * 8 > m->size - root) return NULL;
-    return res + names + 16 + n * 8;
+    long names = entry(m, 0, type, 0);
+    return names < 0 ? NULL : at(m, names, n);
 }
 
 /* The name of a named directory entry in UTF-8, or "". */
