@@ -421,17 +421,14 @@ namespace IconExtractor.Utils
                 Marshal.Copy(lockedResource, iconData, 0, (int)resourceSize);
 
                 // Convert raw icon data to bitmap
-                using (var memoryStream = new MemoryStream(iconData))
-                {
-                    // Create ICO file format in memory
-                    byte[] icoData = CreateIcoFromIconData(iconData, width, height);
+                // Create ICO file format in memory
+                byte[] icoData = CreateIcoFromIconData(iconData, width, height);
 
-                    using (var icoStream = new MemoryStream(icoData))
+                using (var icoStream = new MemoryStream(icoData))
+                {
+                    using (var icon = new Icon(icoStream))
                     {
-                        using (var icon = new Icon(icoStream))
-                        {
-                            return ConvertIconHandleToBitmap(icon.Handle, preferredSize);
-                        }
+                        return ConvertIconHandleToBitmap(icon.Handle, preferredSize);
                     }
                 }
             }
