@@ -114,11 +114,11 @@ static const uint8_t *nth(module *m, long type, long n)
 /* The name of a named directory entry in UTF-8, or "". */
 static const char *text(module *m, const uint8_t *e, char *buf, size_t cap)
 {
-    uint32_t root, at = u32(e) & 0x7fffffffu, o = 0;
+    uint32_t root, off = u32(e) & 0x7fffffffu, o = 0;
     const uint8_t *res = resources(m, &root);
-    if ((u32(e) & 0x80000000u) && at <= m->size - root - 2 && 2 + 2 * u16(res + at) <= m->size - root - at)
-        for (uint32_t i = 0, c; i < u16(res + at) && o + 4 < cap; i++) {
-            c = u16(res + at + 2 + 2 * i);
+    if ((u32(e) & 0x80000000u) && off <= m->size - root - 2 && 2 + 2 * u16(res + off) <= m->size - root - off)
+        for (uint32_t i = 0, c; i < u16(res + off) && o + 4 < cap; i++) {
+            c = u16(res + off + 2 + 2 * i);
             if (c < 0x80) buf[o++] = c;
             else if (c < 0x800) buf[o++] = 0xc0 | c >> 6, buf[o++] = 0x80 | (c & 0x3f);
             else buf[o++] = 0xe0 | c >> 12, buf[o++] = 0x80 | (c >> 6 & 0x3f), buf[o++] = 0x80 | (c & 0x3f);
